@@ -105,7 +105,7 @@ namespace Lanmefen.Opensource.Snippets.SecurityCheck
 
         protected bool IsEnabled(FileInfo file)
         {
-            if (this.CountSlashes(this.GetShortened(file)) < dirLimiter)
+            if (this.CountSlashes(this.GetShortened(file), Path.DirectorySeparatorChar) < dirLimiter)
             {
                 return true;
             }
@@ -123,7 +123,7 @@ namespace Lanmefen.Opensource.Snippets.SecurityCheck
 
         protected string GetIndent(FileInfo file)
         {
-            return string.Format("dirlevel-{0}", this.CountSlashes(this.GetShortened(file)));
+            return string.Format("dirlevel-{0}", this.CountSlashes(this.GetShortened(file), Path.DirectorySeparatorChar));
         }
 
         protected string StatusOutput(string skin, string text, string tag = "span")
@@ -138,9 +138,11 @@ namespace Lanmefen.Opensource.Snippets.SecurityCheck
             var status = "";
             try
             {
-                var response = newRequest.GetResponse();
-                _requestFails++;
-                return ((HttpWebResponse)response).StatusCode.ToString();
+                using (var response = newRequest.GetResponse())
+                {
+                    _requestFails++;
+                    return ((HttpWebResponse)response).StatusCode.ToString();
+                }
             }
             catch (WebException e)
             {
@@ -210,10 +212,10 @@ namespace Lanmefen.Opensource.Snippets.SecurityCheck
 
         protected void ModifyData()
         {
-            RequestAccessPercent = Math.Round(((double)RequestSuccess / (double)RequestTotal) * 100);
+            RequestAccessPercent = Math.Round(((double)RequestFails / (double)RequestTotal) * 100);
             if (RequestAccessPercent > 1)
             {
-                EndMessage = "This means that about <b>" + RequestAccessPercent +"%</b> of your Files are unsecure! Please try to protect the remaining <b>" + RequestSuccess +" files</b> with the network permission needed.";
+                EndMessage = "This means that about <b>" + RequestAccessPercent +"%</b> of your Files are unsecure! Please try to protect the remaining <b>" + RequestFails +" files</b> with the network permission needed.";
             }
             else
             {
@@ -230,7 +232,7 @@ namespace Lanmefen.Opensource.Snippets.SecurityCheck
             var sb = new StringBuilder();
             foreach (var file in FileInfo)
             {
-                if (this.IsIgnore(file) || !this.IsEnabled(file) || file.Name == Path.GetFileName(this.Request.Path) + ".aspx")
+                if (this.IsIgnore(file) || !this.IsEnabled(file) || file.Name == Path.GetFileNameWithoutExtension(this.Request.Path) + ".aspx")
                 {
                     continue;
                 }
