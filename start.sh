@@ -1,0 +1,39 @@
+#!/usr/bin/env bash
+# Usage: ./start.sh SITE
+# Builds the page, puts it into the folder SITE and serves SITE at http://localhost/
+# (nginx in front of mono-fastcgi-server4) until it is stopped, then ends both servers.
+set -e
+[ -d "$1" ] || { echo "usage: $0 SITE" >&2; exit 1; }
+site=$(cd "$1" && pwd)
+here=$(cd "$(dirname "$0")" && pwd)
+dotnet build "$here/src" -c Release --nologo -v q
+mkdir -p "$site/sitecore/admin" "$site/bin"
+cp "$here/src/SecurityCheck.aspx" "$site/sitecore/admin/"
+cp "$here"/src/bin/Release/net48/{SecurityCheck,Sitecore.Kernel}.dll "$site/bin/"
+run=$(mktemp -d)
+cat > "$run/nginx.conf" <<EOF
+pid $run/nginx.pid;
+error_log $run/error.log;
+events {}
+http {
+    access_log $run/access.log;
+    server {
+        listen 127.0.0.1:80;
+        root $site;
+        location / {
+            include /etc/nginx/fastcgi_params;
+            fastcgi_param PATH_INFO "";
+            fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
+            fastcgi_pass 127.0.0.1:9000;
+        }
+    }
+}
+EOF
+fastcgi-mono-server4 /applications=/:"$site" /socket=tcp:127.0.0.1:9000 &
+mono=$!
+nginx -p "$run" -c "$run/nginx.conf" -g 'daemon off;' &
+web=$!
+trap 'kill $mono $web 2>/dev/null; wait; rm -rf "$run"' EXIT
+trap exit INT TERM
+echo "Serving $site at http://localhost/sitecore/admin/SecurityCheck.aspx"
+wait -n
