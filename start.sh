@@ -1,11 +1,12 @@
 #!/usr/bin/env bash
-# Usage: ./start.sh SITE
-# Builds the page, puts it into the folder SITE and serves SITE at http://localhost/
+# Usage: [PORT=80] ./start.sh SITE
+# Builds the page, puts it into the folder SITE and serves SITE at http://localhost:PORT/
 # (nginx in front of mono-fastcgi-server4) until it is stopped, then ends both servers.
 set -e
 [ -d "$1" ] || { echo "usage: $0 SITE" >&2; exit 1; }
 site=$(cd "$1" && pwd)
 here=$(cd "$(dirname "$0")" && pwd)
+port=${PORT:-80}
 dotnet build "$here/src" -c Release --nologo -v q
 mkdir -p "$site/sitecore/admin" "$site/bin"
 cp "$here/src/SecurityCheck.aspx" "$site/sitecore/admin/"
@@ -18,7 +19,7 @@ events {}
 http {
     access_log $run/access.log;
     server {
-        listen 127.0.0.1:80;
+        listen 127.0.0.1:$port;
         root $site;
         location / {
             include /etc/nginx/fastcgi_params;
@@ -35,5 +36,5 @@ nginx -p "$run" -c "$run/nginx.conf" -g 'daemon off;' &
 web=$!
 trap 'kill $mono $web 2>/dev/null; wait; rm -rf "$run"' EXIT
 trap exit INT TERM
-echo "Serving $site at http://localhost/sitecore/admin/SecurityCheck.aspx"
+echo "Serving $site at http://localhost:$port/sitecore/admin/SecurityCheck.aspx"
 wait -n

@@ -255,7 +255,7 @@ namespace Lanmefen.Opensource.Snippets.SecurityCheck
             SetIgnore();
             WebAppLocation = HttpContext.Current.Request.PhysicalApplicationPath;
             PhysicalDirSize = WebAppLocation.Length;
-            Domain = HttpContext.Current.Request.Url.Host;
+            Domain = HttpContext.Current.Request.Url.Authority;
             DirInfo = new DirectoryInfo(WebAppLocation);
             FileInfo = DirInfo.GetFiles("*.*", SearchOption.AllDirectories);
             MainOutput = FilesystemOutput();

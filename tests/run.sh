@@ -11,14 +11,15 @@ check() { # name, then a command that must succeed
 row() { grep -q "file-name\">$1<.*>$2</span></td><td class=\"file-type\"" "$tmp/page"; }
 listed() { grep -q "file-name\">$1<" "$tmp/page"; }
 
-fetch() { # the web.config's appSettings
+fetch() { # the web.config's appSettings, then the port (80)
+    local port=${2:-80}
     rm -rf "$tmp/site"; mkdir -p "$tmp/site/sub/deep"; cd "$tmp/site"
     echo public > public.txt; echo a > sub/a.txt; echo b > sub/deep/b.txt; echo log > skip.log
     echo "<configuration><appSettings>$1</appSettings></configuration>" > web.config
-    "$here/start.sh" "$tmp/site" > "$tmp/start.log" 2>&1 &
+    PORT=$port "$here/start.sh" "$tmp/site" > "$tmp/start.log" 2>&1 &
     local pid=$!
-    for _ in $(seq 120); do curl -sf -o /dev/null http://localhost/public.txt && break; sleep 1; done
-    curl -s -m 300 http://localhost/sitecore/admin/SecurityCheck.aspx | sed 's#</tr>#&\n#g' > "$tmp/page"
+    for _ in $(seq 120); do curl -sf -o /dev/null http://localhost:$port/public.txt && break; sleep 1; done
+    curl -s -m 300 http://localhost:$port/sitecore/admin/SecurityCheck.aspx | sed 's#</tr>#&\n#g' > "$tmp/page"
     kill $pid; wait $pid
 }
 ignore() { echo "<add key=\"SecurityCheck.IgnoreFiles\" value=\"$1\" />"; }
@@ -35,7 +36,8 @@ check "end message counts the Access files" grep -q 'about <b>80%</b> .* remaini
 fetch "$(ignore .log,.txt,.dll)"
 check "nothing open congratulates" grep -q 'There are no unsecured files, congratulations!' "$tmp/page"
 
-fetch "$(ignore .log)<add key=\"SecurityCheck.DirectoryLimiter\" value=\"3\" />"
+fetch "$(ignore .log)<add key=\"SecurityCheck.DirectoryLimiter\" value=\"3\" />" 8080
+check "on port 8080 the files are requested at that port" grep -q 'href="http://localhost:8080/public.txt".*>Access</span>' "$tmp/page"
 check "DirectoryLimiter 3 lists the file two folders down" row b.txt Access
 check "the page does not request itself" eval '! listed SecurityCheck.aspx'
 check "the page answers" grep -q 'remaining <b>' "$tmp/page"
