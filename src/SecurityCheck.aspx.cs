@@ -86,9 +86,9 @@ namespace Lanmefen.Opensource.Snippets.SecurityCheck
             return input.Replace("\\", "/");
         }
 
-        protected int CountSlashes(string input, char index = '\\')
+        protected int CountSlashes(string input, char slash = '\\')
         {
-            return input.Count(x => x == index);
+            return input.Count(x => x == slash);
         }
 
         protected string CreateUrl(FileInfo file, bool createLink = false)
@@ -112,13 +112,13 @@ namespace Lanmefen.Opensource.Snippets.SecurityCheck
             return false;
         }
 
-        protected string GetShortened(FileInfo file, string limiter = "\\", bool prefix = false)
+        protected string GetShortened(FileInfo file, string separator = "\\", bool prefix = false)
         {
             if (!prefix)
             {
                 return file.FullName.Remove(0, PhysicalDirSize);
             }
-            return string.Format("~{0}{1}", limiter, file.FullName.Remove(0, PhysicalDirSize));
+            return string.Format("~{0}{1}", separator, file.FullName.Remove(0, PhysicalDirSize));
         }
 
         protected string GetIndent(FileInfo file)
