@@ -212,7 +212,7 @@ namespace Lanmefen.Opensource.Snippets.SecurityCheck
 
         protected void ModifyData()
         {
-            RequestAccessPercent = Math.Round(((double)RequestFails / (double)RequestTotal) * 100);
+            RequestAccessPercent = Math.Round((double)RequestFails / RequestTotal * 100);
             if (RequestAccessPercent > 1)
             {
                 EndMessage = "This means that about <b>" + RequestAccessPercent +"%</b> of your Files are unsecure! Please try to protect the remaining <b>" + RequestFails +" files</b> with the network permission needed.";
