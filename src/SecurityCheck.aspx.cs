@@ -135,7 +135,6 @@ namespace Lanmefen.Opensource.Snippets.SecurityCheck
         {
             var newRequest = (HttpWebRequest)WebRequest.Create(this.CreateUrl(file));
             newRequest.Timeout = this.requestTimeout;
-            var status = "";
             try
             {
                 using (var response = newRequest.GetResponse())
@@ -146,7 +145,7 @@ namespace Lanmefen.Opensource.Snippets.SecurityCheck
             }
             catch (WebException e)
             {
-                status = e.Status.ToString();
+                var status = e.Status.ToString();
                 switch (status)
                 {
                     case "ProtocolError":
